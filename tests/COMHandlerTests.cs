@@ -74,6 +74,15 @@ namespace com.lanmeno.telvonia.IO.NETFramework.Tests
         }
 
         [Fact]
+        public void SetsAndChangesThePassword()
+        {
+            Assert.True(_handler.SetPassword("first"));
+            Assert.False(_handler.SetPassword("second"));
+            Assert.False(_handler.ChangePassword("wrong", "next"));
+            Assert.True(_handler.ChangePassword("first", "next"));
+        }
+
+        [Fact]
         public void ReportsAckErrors()
         {
             Assert.False(_handler.GetChannelData(new GetData { UcChannelNmb = 4 }, out var error));

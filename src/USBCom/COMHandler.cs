@@ -158,6 +158,8 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
 
         private void InternalWriteRawData(byte[] data, int iSize)
         {
+            if (data.Length < iSize)
+                Array.Resize(ref data, iSize); // zero padding up to the frame size
             int iCalcSize = iSize;
             int iSent = 0;
             while (iCalcSize > 0)
