@@ -93,11 +93,15 @@ namespace com.lanmeno.telvonia.IO.NETFramework.SerialDevice
                 _port.DataReceived += SerialPort_DataReceived;
             }
 
-            _port.Write(buffer ?? throw new ArgumentNullException(nameof(buffer)), offset, count);
-
-            if (dataReceivedTimeoutMs > 0 && DataReceivedTimeoutout(dataReceivedTimeoutMs))
+            // Held from the write on, so that a quick reply's DataReceived can't pulse before the wait begins.
+            lock (_dataReceivedMonitor)
             {
-                throw new TimeoutException("Timeout reading serial device " + _port.PortName);
+                _port.Write(buffer ?? throw new ArgumentNullException(nameof(buffer)), offset, count);
+
+                if (dataReceivedTimeoutMs > 0 && DataReceivedTimeoutout(dataReceivedTimeoutMs))
+                {
+                    throw new TimeoutException("Timeout reading serial device " + _port.PortName);
+                }
             }
         }
 
