@@ -12,9 +12,12 @@ namespace com.lanmeno.telvonia.IO.NETFramework.Tests
         {
         }
 
-        [Fact]
-        public void WritesReadsAndClearsAModel()
+        [Theory]
+        [InlineData(0)]
+        [InlineData(10)]
+        public void WritesReadsAndClearsAModel(int replyByteGapMilliseconds)
         {
+            Device.ByteGapMilliseconds = replyByteGapMilliseconds;
             var model = Encoding.ASCII.GetBytes("a model that spans three EEPROM pages");
             var handler = new FlatCableCommHandler(new SerialPort(Pair.AppPath));
 

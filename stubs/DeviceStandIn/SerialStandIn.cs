@@ -10,6 +10,9 @@ namespace DeviceStandIn
         private readonly Thread _thread;
         private volatile bool _switchedOff;
 
+        // Above zero, a reply goes out one byte at a time with this pause after each, as over a slow link.
+        public int ByteGapMilliseconds { get; set; }
+
         protected SerialStandIn(string devicePath)
         {
             _port = new SerialPort(devicePath);
@@ -34,7 +37,14 @@ namespace DeviceStandIn
 
         protected void Send(byte[] data)
         {
-            _port.Write(data, 0, data.Length);
+            if (ByteGapMilliseconds == 0)
+                _port.Write(data, 0, data.Length);
+            else
+                for (int i = 0; i < data.Length; i++)
+                {
+                    _port.Write(data, i, 1);
+                    Thread.Sleep(ByteGapMilliseconds);
+                }
         }
 
         private void Serve()

@@ -93,7 +93,9 @@ namespace com.lanmeno.telvonia.IO.NETFramework.FlatCableComm.USBI2C
                     if (_port.BytesToRead == 0)
                         throw new TimeoutException(_port.PortName + " read timeout error");
 
-                    int bytesRx = _port.Read(data, bytesRead, maxReadNum);
+                    int bytesRx = 0;
+                    while (bytesRx < maxReadNum)
+                        bytesRx += _port.Read(data, bytesRead + bytesRx, maxReadNum - bytesRx);
 
                     bytesToRead -= bytesRx;
                     addr += (byte)bytesRx;
