@@ -31,7 +31,7 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
         public int ReadTimeout { get; set; } = ReadTimeoutDefault;
         public int WriteTimeout { get; set; } = WriteTimeoutDefault;
 
-        public bool GetHWInfo(out HwGeneralData hwData, out string strError, int startCh = 0, int endCh = 32)
+        public bool GetHWInfo(out HwGeneralData hwData, out string strError, int startCh = 0, int endCh = USBComDefs.MaxChannelCounter)
         {
             strError = null;
             hwData = null;
@@ -171,7 +171,7 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
             }
         }
 
-        private byte[] InternalReadData(int iDesiredSize, long msTimout = 2000)
+        private byte[] InternalReadData(int iDesiredSize, long msTimout = ReadTimeoutDefault)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -252,7 +252,7 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
             {
                 ConfigPort(PortName);
                 _serialPort.Open();
-                InternalWriteRawData(outdata, 60);
+                InternalWriteRawData(outdata, CDCCommonCommands.MaxComMessageLen);
                 var response = ReadAckMsg();
                 _serialPort.Close();
 
@@ -277,7 +277,7 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
             {
                 ConfigPort(PortName);
                 _serialPort.Open();
-                InternalWriteRawData(bytes, 60);
+                InternalWriteRawData(bytes, CDCCommonCommands.MaxComMessageLen);
 
                 var response = ReadAckMsg();
                 _serialPort.Close();

@@ -11,7 +11,7 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
         public byte ResConfig { get; set; }
         public uint FwVersion { get; set; }
 
-        public byte[] FwSignature { get; } = new byte[12];
+        public byte[] FwSignature { get; } = new byte[CDCCommonCommands.SignatureRowLen];
 
         public static int SizeOf => 20;
 
@@ -23,7 +23,7 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
             HwStatus = r.ReadByte();
             ResConfig = r.ReadByte();
             FwVersion = r.ReadUInt32();
-            r.ReadBytes(12).CopyTo(FwSignature, 0);
+            r.ReadBytes(CDCCommonCommands.SignatureRowLen).CopyTo(FwSignature, 0);
             Error = r.ReadByte();
         }
 

@@ -154,14 +154,14 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
         public byte UcHW_Status { get; set; }
         public byte UcConfigResists { get; set; }
         public uint UiFW_Version { get; set; }
-        public byte[] PucSignatureRow { get; } = new byte[12];
+        public byte[] PucSignatureRow { get; } = new byte[CDCCommonCommands.SignatureRowLen];
 
         public override void Deserialize(BinaryReader r)
         {
             UcHW_Status = r.ReadByte();
             UcConfigResists = r.ReadByte();
             UiFW_Version = r.ReadUInt32();
-            r.ReadBytes(12).CopyTo(PucSignatureRow, 0);
+            r.ReadBytes(CDCCommonCommands.SignatureRowLen).CopyTo(PucSignatureRow, 0);
         }
 
         public override void Serialize(BinaryWriter w)

@@ -128,9 +128,9 @@ namespace com.lanmeno.telvonia.IO.NETFramework.FlatCableComm.USBI2C
 
                 int maxWrite = Math.Min(MaxWriteChunkBytes, bytesToSend);
 
-                if (addr % 8 + maxWrite > 8)
+                if (addr % MaxWriteChunkBytes + maxWrite > MaxWriteChunkBytes)
                 {
-                    maxWrite = 8 - addr % 8;
+                    maxWrite = MaxWriteChunkBytes - addr % MaxWriteChunkBytes;
                 }
 
                 while (bytesToSend > 0)
