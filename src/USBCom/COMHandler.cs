@@ -164,7 +164,7 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
             int iSent = 0;
             while (iCalcSize > 0)
             {
-                var iWriteLen = Math.Min(iCalcSize, (int)CDCCommonCommands.MaxComMessageLen);
+                var iWriteLen = Math.Min(iCalcSize, CDCCommonCommands.MaxComMessageLen);
                 _serialPort.Write(data, iSent, iWriteLen);
                 iCalcSize -= iWriteLen;
                 iSent += iWriteLen;
@@ -214,7 +214,6 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
 
                 using (_serialPort)
                 {
-                    string[] portNames = SerialPort.GetPortNames();
                     _serialPort.Open();
 
                     this.WriteChannelGetData(data);

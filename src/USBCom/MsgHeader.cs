@@ -47,7 +47,7 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
 
         public RawMessage(byte iCommand, ushort packetMaxLength)
         {
-            MsgHeader.UcSOM = (byte)CDCCommonCommands.SOM;
+            MsgHeader.UcSOM = CDCCommonCommands.SOM;
             MsgHeader.UcCmdId = iCommand;
             MsgHeader.UiDataLen = packetMaxLength;
         }
