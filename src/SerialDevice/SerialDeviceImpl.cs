@@ -98,7 +98,7 @@ namespace com.lanmeno.telvonia.IO.NETFramework.SerialDevice
             {
                 _port.Write(buffer ?? throw new ArgumentNullException(nameof(buffer)), offset, count);
 
-                if (dataReceivedTimeoutMs > 0 && DataReceivedTimeoutout(dataReceivedTimeoutMs))
+                if (dataReceivedTimeoutMs > 0 && DataReceivedTimeout(dataReceivedTimeoutMs))
                 {
                     throw new TimeoutException("Timeout reading serial device " + _port.PortName);
                 }
@@ -130,7 +130,7 @@ namespace com.lanmeno.telvonia.IO.NETFramework.SerialDevice
 
         #region Event handlers
 
-        private bool DataReceivedTimeoutout(int dataReceivedTimeoutMs)
+        private bool DataReceivedTimeout(int dataReceivedTimeoutMs)
         {
             lock (_dataReceivedMonitor)
             {

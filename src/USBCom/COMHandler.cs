@@ -171,14 +171,14 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
             }
         }
 
-        private byte[] InternalReadData(int iDesiredSize, long msTimout = ReadTimeoutDefault)
+        private byte[] InternalReadData(int iDesiredSize, long msTimeout = ReadTimeoutDefault)
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             while (_serialPort.BytesToRead < iDesiredSize)
             {
                 Thread.Sleep(20);
-                if (_serialPort.BytesToRead < iDesiredSize && stopwatch.ElapsedMilliseconds > msTimout)
+                if (_serialPort.BytesToRead < iDesiredSize && stopwatch.ElapsedMilliseconds > msTimeout)
                     break;
             }
             stopwatch.Stop();
