@@ -24,10 +24,10 @@ namespace com.lanmeno.telvonia.IO.NETFramework.USBCom
         public int BaudRate { get; set; } = BaudRateDefault;
         public int DataBits { get; set; } = DataBitsDefault;
         public string PortName { get; set; }
-        public Parity Parity { get; set; }
+        public Parity Parity { get; set; } = ParityDefault;
         public StopBits StopBits { get; set; } = StopBitsDefault;
-        public bool DtrEnable { get; set; }
-        public Handshake Handshake { get; set; }
+        public bool DtrEnable { get; set; } = DtrEnableDefault;
+        public Handshake Handshake { get; set; } = HandshakeDefault;
         public int ReadTimeout { get; set; } = ReadTimeoutDefault;
         public int WriteTimeout { get; set; } = WriteTimeoutDefault;
 
